@@ -1,0 +1,13 @@
+namespace WVD_SessionHostLauncher.Models
+{
+    public class WebOptions
+    {
+        public string GraphApiUrl { get; set; }
+    }
+
+    public class GraphUserInfo
+    {
+        public string id { get; set; }
+        public string userPrincipalName { get; set; }
+    }
+}
