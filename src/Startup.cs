@@ -55,8 +55,8 @@ namespace WVD_SessionHostLauncher
             // Sign-in uses the "AzureAd" configuration section with the "OpenIdConnect" and
             // "Cookies" schemes. The token cache is held in memory, so cached tokens are lost when
             // the process restarts.
-            services.AddMicrosoftWebAppAuthentication(Configuration, "AzureAd", "OpenIdConnect", "Cookies", false).
-                     AddMicrosoftWebAppCallsWebApi(Configuration, new[] { "User.Read"}, "AzureAd", "OpenIdConnect").
+            services.AddMicrosoftIdentityWebAppAuthentication(Configuration, "AzureAd", "OpenIdConnect", "Cookies", false).
+                     EnableTokenAcquisitionToCallDownstreamApi(new[] { "User.Read"}).
                      AddInMemoryTokenCaches();
 
 

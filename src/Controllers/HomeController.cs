@@ -37,7 +37,7 @@ namespace WVD_SessionHostLauncher.Controllers
                 logger.LogInformation("Set user access token");
 
                 // Get the token for the application
-                var appAccessToken = await tokenAcquisition.GetAccessTokenForAppAsync(new[] { ArmOperations.ArmResource + ".default" });
+                var appAccessToken = await tokenAcquisition.GetAccessTokenForAppAsync(ArmOperations.ArmResource + ".default");
                 logger.LogInformation("Set app access token");
 
                 try
@@ -72,7 +72,7 @@ namespace WVD_SessionHostLauncher.Controllers
         public async Task<IActionResult> StartSessionHostVM(string resourceId)
         {
             // Get the token for the application
-            var acessToken = await tokenAcquisition.GetAccessTokenForAppAsync(new[] { ArmOperations.ArmResource + ".default" });
+            var acessToken = await tokenAcquisition.GetAccessTokenForAppAsync(ArmOperations.ArmResource + ".default");
 
             await this.armOperations.PostStartSessionHostVM(acessToken, resourceId);
 
