@@ -28,7 +28,7 @@ namespace Microsoft.Identity.Web.UI
         }
 
         [HttpGet]
-        public IActionResult SignOut()
+        public new IActionResult SignOut()
         {
             var properties = new AuthenticationProperties { RedirectUri = Url.Action("SignedOut") };
             return SignOut(properties, "Cookies", "OpenIdConnect");
