@@ -9,6 +9,7 @@ setsid stubs/run > "$STANDIN_DIR/app.log" 2>&1 &
 run=$!
 trap 'kill -- -$run 2> /dev/null; sleep 1' EXIT
 fail() { echo "FAIL: $*"; tail -30 "$STANDIN_DIR/app.log"; cat "$STANDIN_DIR/standin.log"; exit 1; }
+trap 'fail "step at line $LINENO failed"' ERR
 for _ in $(seq 120); do curl -sk -o /dev/null "$app/Home/Error" && break; sleep 1; done
 
 jar=$STANDIN_DIR/jar
