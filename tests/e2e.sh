@@ -21,8 +21,7 @@ fields() { grep -o "name=\"$1\" [^>]*value=\"[^\"]*\"" | head -1 | sed 's/.*valu
 authorize=$(web -o /dev/null -w '%{redirect_url}' "$app/")
 [[ $authorize == https://login.microsoftonline.com/*/oauth2/v2.0/authorize* ]] || fail "no sign-in redirect: $authorize"
 form=$(azure "$authorize")
-web -o /dev/null --data-urlencode "code=$(fields code <<< "$form")" --data-urlencode "state=$(fields state <<< "$form")" \
-    --data-urlencode "client_info=$(fields client_info <<< "$form")" "$app/signin-oidc"
+web -o /dev/null --data-urlencode "code=$(fields code <<< "$form")" --data-urlencode "state=$(fields state <<< "$form")" "$app/signin-oidc"
 
 page=$(web "$app/")
 grep -q "vm1.contoso.com" <<< "$page" && grep -q "vm2.contoso.com" <<< "$page" || fail "visible hosts not listed"

@@ -122,7 +122,7 @@ async Task<IResult> Login(HttpContext context, string path)
             var signIn = new SignIn(tenant, query["client_id"].ToString(), query["nonce"].ToString());
             string code = Guid.NewGuid().ToString("N");
             codes[code] = signIn;
-            var fields = new Dictionary<string, string?> { ["code"] = code, ["state"] = query["state"], ["client_info"] = ClientInfo(tenant) };
+            var fields = new Dictionary<string, string?> { ["code"] = code, ["state"] = query["state"] };
             if (query["response_type"].ToString().Contains("id_token")) fields["id_token"] = IdToken(signIn);
             string redirectUri = query["redirect_uri"].ToString();
             if (query["response_mode"] != "form_post") return Results.Redirect(QueryHelpers.AddQueryString(redirectUri, fields));
