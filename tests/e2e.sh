@@ -28,10 +28,13 @@ grep -q "vm1.contoso.com" <<< "$page" && grep -q "vm2.contoso.com" <<< "$page" |
 ! grep -q "vm3.contoso.com" <<< "$page" || fail "host in maintenance listed"
 [ "$(grep -c '>Start</button>' <<< "$page")" = 2 ] || fail "not one Start button per host"
 
-# Start vm1 and see it running and tagged.
+# Start vm1 and see it running and tagged; vm3, which is not listed, is refused and not started.
 resource=$(fields resourceId <<< "$page")
-web -o /dev/null --data-urlencode "__RequestVerificationToken=$(fields __RequestVerificationToken <<< "$page")" \
-    --data-urlencode "resourceId=$resource" "$app/Home/StartSessionHostVM"
+start() { web -o /dev/null -w '%{http_code}' --data-urlencode "__RequestVerificationToken=$(fields __RequestVerificationToken <<< "$page")" \
+    --data-urlencode "resourceId=$1" "$app/Home/StartSessionHostVM"; }
+[ "$(start "${resource%1}3")" = 403 ] || fail "unlisted host not refused"
+! grep -q "vm3/start" "$STANDIN_DIR/standin.log" || fail "unlisted host started"
+start "$resource" > /dev/null
 grep -q "VM running" <<< "$(web "$app/")" || fail "started host not running"
 grep -q "POST management.azure.com/*${resource#/}/start 202" "$STANDIN_DIR/standin.log" || fail "no start logged"
 grep -q "PATCH management.azure.com/*${resource#/} 200" "$STANDIN_DIR/standin.log" || fail "no tag PATCH logged"

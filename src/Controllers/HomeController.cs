@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading.Tasks;
 using WVD_SessionHostLauncher.Models;
 using Microsoft.Identity.Web;
@@ -48,13 +49,13 @@ namespace WVD_SessionHostLauncher.Controllers
                 }
                 catch (Exception e)
                 {
-                    logger.LogError(e.StackTrace, "Failed to get user session hosts.");
+                    logger.LogError(e, "Failed to get user session hosts.");
                     return View();
                 }                
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is MicrosoftIdentityWebChallengeUserException))
             {
-                logger.LogError(e.StackTrace, "Failed to return token for user or app.");
+                logger.LogError(e, "Failed to return token for user or app.");
 
                 return View();               
             }
@@ -73,6 +74,13 @@ namespace WVD_SessionHostLauncher.Controllers
         {
             // Get the token for the application
             var acessToken = await tokenAcquisition.GetAccessTokenForAppAsync(ArmOperations.ArmResource + ".default");
+
+            // Start only a session host that is listed for the signed-in user (the user token goes unused there)
+            var userSessionHosts = await this.armOperations.GetSessionHostsVMListAcessibleByUser(null, acessToken, User.GetObjectId());
+            if (!userSessionHosts.SelectMany(s => s.applicationGroups).SelectMany(g => g.sessionHosts).Any(h => h.properties.resourceId == resourceId))
+            {
+                return StatusCode(StatusCodes.Status403Forbidden);
+            }
 
             await this.armOperations.PostStartSessionHostVM(acessToken, resourceId);
 

@@ -203,12 +203,12 @@ namespace WVD_SessionHostLauncher.Models
                         logger.LogInformation("Getting data for session host {0}", sessionHostArm.name);
 
                         var sessionHostVm = await GetSessionHostVMsAcessibleByUser(appAccessToken, sessionHostArm.properties.resourceId);
-                        // If the VM call failed, or the VM has no tags, this indexer returns null,
-                        // and the next line then throws a NullReferenceException.
+                        // If the VM call failed, or the VM has no tags, this is a null value
+                        // and not an object.
                         JToken sessionHostVmTags = JObject.FromObject(sessionHostVm)["tags"];
-                        // A host is shown when the MaintenanceMode tag is absent or has exactly
-                        // the text "false". Any other value, including "False", hides it.
-                        if (sessionHostVmTags["MaintenanceMode"] == null || sessionHostVmTags["MaintenanceMode"].ToString() == "false")
+                        // A host is shown when it has no tags, when the MaintenanceMode tag is absent
+                        // or has exactly the text "false". Any other value, including "False", hides it.
+                        if (sessionHostVmTags.Type != JTokenType.Object || sessionHostVmTags["MaintenanceMode"] == null || sessionHostVmTags["MaintenanceMode"].ToString() == "false")
                         {         
                             sessionHostArm.virtualMachine = sessionHostVm;
                             subscriptionApplicationGroup.sessionHosts.Add(sessionHostArm);
@@ -243,8 +243,17 @@ namespace WVD_SessionHostLauncher.Models
 
                 // Set virtual machine tags
                 var sessionHostVm = await GetSessionHostVMsAcessibleByUser(accessToken, resourceUri);                
+                if (sessionHostVm.id == null)
+                {
+                    // The read failed: tags sent now would replace the VM's own.
+                    return false;
+                }
                 var sessionHostVmJson = JObject.FromObject(sessionHostVm);
-                // This throws if the VM has no tags object, for example when the read failed.
+                // A VM without tags gets a new tags object.
+                if (sessionHostVmJson["tags"].Type != JTokenType.Object)
+                {
+                    sessionHostVmJson["tags"] = new JObject();
+                }
                 sessionHostVmJson["tags"]["UserConnectionRequested"] = true;
                 // The time is stored in UTC.
                 sessionHostVmJson["tags"]["UserConnectionRequestDate"] = System.DateTime.Now.ToUniversalTime();
