@@ -174,13 +174,13 @@ namespace WVD_SessionHostLauncher.Models
                     logger.LogInformation("Getting data for application group {0}", applicationGroup.name);
 
                     // Each application group has a role assignment with the user id, we filter on user role assignments to keep the list of authorized app groups 
-                    var scopeList = await GetAuthRoleAssignmentsByScope(appAccessToken, applicationGroup.id);
-                    foreach (var scope in scopeList)
+                    var roleAssignmentList = await GetAuthRoleAssignmentsByScope(appAccessToken, applicationGroup.id);
+                    foreach (var roleAssignment in roleAssignmentList)
                     {
                         // The match is exact and case-sensitive against the principal id. The
                         // break stops the group from being added twice when the user has several
                         // roles.
-                        if (scope.properties.principalId == userId)
+                        if (roleAssignment.properties.principalId == userId)
                         {
                             logger.LogInformation("Found matching role for current user");
                             subscription.applicationGroups.Add(applicationGroup);
@@ -222,8 +222,7 @@ namespace WVD_SessionHostLauncher.Models
                     }
                 }
             }
-            var wvdHostData = userSubscriptions;
-            return wvdHostData;
+            return userSubscriptions;
         }
 
         /// <summary>
