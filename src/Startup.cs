@@ -65,9 +65,6 @@ namespace WVD_SessionHostLauncher
             // AddGraphService is an extension method on this project's service collection and
             // reads its settings from Configuration.
             services.AddGraphService(Configuration);
-            // This repeats the typed-client registration above. Both lines bind IARMOperations to
-            // ArmOperations with an injected HttpClient.
-            services.AddHttpClient<IARMOperations, ArmOperations>();
 
             // Add the Microsoft Identity UI pages for signin/out and ManageProfile.
             services.AddControllersWithViews(options =>
