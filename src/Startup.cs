@@ -56,7 +56,7 @@ namespace WVD_SessionHostLauncher
             // "Cookies" schemes. The token cache is held in memory, so cached tokens are lost when
             // the process restarts.
             services.AddMicrosoftIdentityWebAppAuthentication(Configuration, "AzureAd", "OpenIdConnect", "Cookies", false).
-                     EnableTokenAcquisitionToCallDownstreamApi(new[] { "User.Read"}).
+                     EnableTokenAcquisitionToCallDownstreamApi(new[] { Infrastructure.Constants.ScopeUserRead }).
                      AddInMemoryTokenCaches();
 
 
